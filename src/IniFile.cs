@@ -73,21 +73,19 @@ namespace qryperf
 
 		public void Save(string path, FileMode mode)
 		{
-			var sb = new StringBuilder();
-			foreach (var s in _sections)
-			{
-				if (s.Value.Count == 0 && !SaveEmptySections)
-					continue;
-				sb.Append("[" + s.Key + "]\n");
-				foreach (var key in s.Value.Keys)
-				{
-					sb.Append(key + "=" + s.Value[key].Value + "\n");
-				}
-				sb.Append("\n");
-			}
 			using (var writer = new StreamWriter(new FileStream(path, mode, FileAccess.Write)))
 			{
-				writer.Write(sb.ToString());
+				foreach (var s in _sections)
+				{
+					if (s.Value.Count == 0 && !SaveEmptySections)
+						continue;
+					writer.Write("[" + s.Key + "]\n");
+					foreach (var key in s.Value.Keys)
+					{
+						writer.Write(key + "=" + s.Value[key].Value + "\n");
+					}
+					writer.Write("\n");
+				}
 			}
 		}
 	}
