@@ -250,17 +250,18 @@ namespace qryperf
 						var nFields = 0;
 						while (nFields < reader.FieldCount)
 						{
+							Console.Write((nFields > 0 ? "," : "") + reader.GetName(nFields));
 							nFields++;
 						}
 						Console.WriteLine();
 					}
 
-					// The buffer only formats CSV rows to include their cost in the timing; it is
-					// cleared once it passes MEMORY_BUFFER_SIZE and is never written out.
+					// The buffer holds formatted CSV rows; it is written to stdout once it passes
+					// MEMORY_BUFFER_SIZE and after the last row.
 					var sb = new StringBuilder(MEMORY_BUFFER_SIZE + 1024);
 
 					var hashStart = DateTime.Now.Ticks;
-					while (reader.Read())
+					while (nRows < maxRows && reader.Read())
 					{
 						if (nFlds == 0) nFlds = reader.FieldCount;
 						nRows++;
@@ -326,9 +327,11 @@ namespace qryperf
 
 						if (sb.Length > MEMORY_BUFFER_SIZE)
 						{
+							Console.Write(sb);
 							sb.Clear();
 						}
 					}
+					Console.Write(sb);
 
 					endTime = DateTime.Now;
 					reader.Close();
@@ -592,11 +595,9 @@ namespace qryperf
 				sb.Append(line);
 			}
 
-			// The last variable is not trimmed, unlike the earlier ones, so trailing blank lines
-			// stay in its value.
 			if (!string.IsNullOrEmpty(prevVarName))
 			{
-				_vars[prevVarName] = sb.ToString();
+				_vars[prevVarName] = sb.ToString().TrimEnd();
 				_vars[prevVarName] = GetStringVar(prevVarName, "***bug***");
 			}
 		}
@@ -816,10 +817,8 @@ namespace qryperf
 					string scriptName = args[i];
 					try
 					{
-						var curScriptName = scriptName;
-
 						string file;
-						GetFileTopic(GetArg(args, i, null), out file, out curScriptName);
+						GetFileTopic(args[i], out file, out scriptName);
 						ReadVars(GetScriptsFile(file), args);
 
 						Console.WriteLine("Creating new connection...");
@@ -847,7 +846,6 @@ namespace qryperf
 		}
 		static void DoMultiRunReuseConnection(string[] args)
 		{
-			var defaultDsn = GetStringVar("defaultDsn", "");
 			string curDsn = null;
 			string firstDSN = null;
 			var count = args.Count();
@@ -862,21 +860,19 @@ namespace qryperf
 					{
 						firstDSN = scriptName;
 						string file;
-						GetFileTopic(GetArg(args, i, null), out file, out firstDSN);
+						GetFileTopic(args[i], out file, out firstDSN);
 
 						ReadVars(GetScriptsFile(file), args);
 
-						// The first run opens the connection; later runs reuse it and record
-						// defaultDsn in the history as the DSN.
+						// The first run opens the connection; later runs reuse it and record its DSN.
 						if (con.State != ConnectionState.Open)
 						{
 							Console.WriteLine("Creating new connection...");
-							con = Connect(scriptName, out curDsn);
+							con = Connect(firstDSN, out curDsn);
 						}
 						else
 						{
 							Console.WriteLine("resuing existing connection...");
-							curDsn = defaultDsn;
 						}
 
 
