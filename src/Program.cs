@@ -176,12 +176,12 @@ namespace qryperf
 
 		static int GetIntVar(string varname, int defval)
 		{
-			if (!_vars.ContainsKey(varname))
+			if (!_vars.ContainsKey(varname) && !_varOverrides.ContainsKey(varname))
 			{
 				return defval;
 			}
 
-			var s = _vars[varname];
+			var s = GetStringVar(varname, null);
 			int value;
 
 			if (!int.TryParse(s, out value))
@@ -581,7 +581,7 @@ namespace qryperf
 						_vars[prevVarName] = sb.ToString().TrimEnd();
 						// Expansion is done here, once per variable, so later lookups see already
 						// expanded text.
-						_vars[prevVarName] = GetStringVar(prevVarName, "***bug***");
+						_vars[prevVarName] = GetStringVar(prevVarName, "");
 					}
 					prevVarName = m.Groups["varname"].Value;
 					sb.Clear();
@@ -598,7 +598,7 @@ namespace qryperf
 			if (!string.IsNullOrEmpty(prevVarName))
 			{
 				_vars[prevVarName] = sb.ToString().TrimEnd();
-				_vars[prevVarName] = GetStringVar(prevVarName, "***bug***");
+				_vars[prevVarName] = GetStringVar(prevVarName, "");
 			}
 		}
 
@@ -811,7 +811,7 @@ namespace qryperf
 			var count = args.Count();
 			for (var i = 1; i < count; ++i)
 			{
-				if (!args[i].Contains("mode"))
+				if (!args[i].Contains("="))
 				{
 					string dsn;
 					string scriptName = args[i];
@@ -835,6 +835,7 @@ namespace qryperf
 						Console.Error.WriteLine("secs " + secs.ToString("N2"));
 						Console.Error.WriteLine($"rows/sec {(int)(nRows / secs)}");
 						WriteResults(dsn, scriptName, nRows, nFlds, secs, args);
+						con.Close();
 					}
 					catch (Exception ex)
 					{
@@ -853,7 +854,7 @@ namespace qryperf
 			var con = new OdbcConnection();
 			for (var i = 1; i < count; ++i)
 			{
-				if (!args[i].Contains("mode") && !args[i].Contains("reuseconnection"))
+				if (!args[i].Contains("=") && !args[i].Contains("reuseconnection"))
 				{
 					var scriptName = args[i];
 					try

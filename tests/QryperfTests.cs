@@ -56,7 +56,7 @@ Database=:memory:
 				psi.ArgumentList.Add(arg);
 			psi.Environment["HOME"] = _home;
 			psi.Environment.Remove("XDG_CONFIG_HOME");
-			psi.Environment.Remove("ODBCINI");
+			psi.Environment["ODBCINI"] = Path.Combine(_home, ".odbc.ini");
 			using (var p = Process.Start(psi))
 			{
 				p.StandardInput.Write(input);
@@ -118,8 +118,9 @@ Database=:memory:
 		[Fact]
 		public void ScriptExpandsPlaceholdersWithOverrides()
 		{
-			Write("p.sql", "@table = t\n@q = SELECT * FROM ${{table}} WHERE x = '${{nosuch}}'\n");
+			Write("p.sql", "@table = t\n@q = SELECT * FROM ${{table}} WHERE x = '${{nosuch}}'\n@empty =\n");
 			Assert.Contains("SELECT * FROM t WHERE x = ''\n", Run("script", "p.q").Out);
+			Assert.Contains("No script with the name provided 'empty'", Run("script", "p.empty").Out);
 
 			Assert.Equal(0, Run("script", "p.q", "out.sql", "table=u").Code);
 			Assert.Equal("SELECT * FROM u WHERE x = ''", File.ReadAllText(PathOf("out.sql")));
@@ -161,16 +162,17 @@ Database=:memory:
 			Write("p.sql", Scripts + "@maxRows = 5\n@ten.maxRows = 3\n");
 			Assert.Contains("rows 3\n", Run("run", "p.ten").Err);
 			Assert.Contains("rows 5\n", Run("run", "p.ten2").Err);
+			Assert.Contains("rows 4\n", Run("run", "p.ten2", "ten2.maxRows=4").Err);
 		}
 
 		[Fact]
 		public void MultiRunRunsEachScriptOnItsOwnConnection()
 		{
 			Write("p.sql", Scripts);
-			var run = Run("multirun", "mode=hash", "p.ten", "p.ten2");
+			var run = Run("multirun", "mode=hash", "p.ten", "p.ten2", "maxRows=4");
 			Assert.Equal(0, run.Code);
 			Assert.Equal(2, run.Out.Split("Creating new connection").Length - 1);
-			Assert.Contains("script ten2\nrows 10\n", run.Err);
+			Assert.Contains("script ten2\nrows 4\n", run.Err);
 			Assert.Equal(3, History("p").Length);
 		}
 
