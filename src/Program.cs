@@ -28,7 +28,7 @@ namespace qryperf
 
 		static void LoadIniFile()
 		{
-			var iniFile = qryperf.Program.IniFilePath();
+			var iniFile = IniFilePath();
 
 			if (!File.Exists(iniFile))
 			{
@@ -66,7 +66,7 @@ namespace qryperf
 
 		public static string IniFilePath()
 		{
-			var s = System.Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+			var s = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
 			return Path.Combine(s, ProgramName() + ".ini");
 		}
 
@@ -115,7 +115,7 @@ namespace qryperf
 
 			if (!bool.TryParse(s, out value))
 			{
-				qryperf.Program.ExitError(3, "Failed to parse boolean variable '" + varname + "'");
+				ExitError(3, "Failed to parse boolean variable '" + varname + "'");
 			}
 
 			return value;
@@ -186,7 +186,7 @@ namespace qryperf
 
 			if (!int.TryParse(s, out value))
 			{
-				qryperf.Program.ExitError(4, "Failed to parse integer variable '" + varname + "'");
+				ExitError(4, "Failed to parse integer variable '" + varname + "'");
 			}
 
 			return value;
@@ -211,7 +211,7 @@ namespace qryperf
 			var cmdText = GetStringVar(scriptName, null);
 			if (string.IsNullOrWhiteSpace(cmdText))
 			{
-				qryperf.Program.ExitError(5, "Query '" + scriptName + "' is empty or not defined");
+				ExitError(5, "Query '" + scriptName + "' is empty or not defined");
 			}
 
 			// Per-script settings such as "name.maxRows" take precedence over the global
@@ -300,7 +300,7 @@ namespace qryperf
 									{
 										s = BitConverter.ToString((byte[])reader.GetValue(i));
 									}
-									else if (fieldType == typeof(System.DateTime))
+									else if (fieldType == typeof(DateTime))
 									{
 										s = reader.GetDateTime(i).ToString("s");
 									}
@@ -360,12 +360,12 @@ namespace qryperf
 				.ToArray();
 			try
 			{
-				var decryptedString = qryperf.Program.Decrypt(credsToEncrypt);
+				var decryptedString = Decrypt(credsToEncrypt);
 				return decryptedString;
 			}
 			catch (Exception ex)
 			{
-				qryperf.Program.ExitError(6, "Failed to read/descrypt creds for DSN " + dsn + "; " + ex.Message);
+				ExitError(6, "Failed to read/descrypt creds for DSN " + dsn + "; " + ex.Message);
 				throw;
 			}
 		}
@@ -408,7 +408,7 @@ namespace qryperf
 			// external dsn file
 			if (string.IsNullOrWhiteSpace(connStr))
 			{
-				var progDir = qryperf.Program.ProgramDir();
+				var progDir = ProgramDir();
 				// The DSN file is looked for first relative to the working directory, then beside
 				// the executable; if neither exists the name is used as an ODBC DSN.
 				var dsnFullPath = script + ".dsn";
@@ -431,12 +431,12 @@ namespace qryperf
 					}
 					catch (Exception ex)
 					{
-						qryperf.Program.ExitError(8, "Failed to open DSN file " + dsnFullPath + "; " + ex.Message);
+						ExitError(8, "Failed to open DSN file " + dsnFullPath + "; " + ex.Message);
 					}
 					var section = ini[dsn];
 					if (section == null || section.Count == 0)
 					{
-						qryperf.Program.ExitError(9, "DSN file " + dsnFullPath + " has no [" + dsn + "] section.");
+						ExitError(9, "DSN file " + dsnFullPath + " has no [" + dsn + "] section.");
 					}
 					var sb = new OdbcConnectionStringBuilder();
 					foreach (var key in section.Keys)
@@ -458,7 +458,7 @@ namespace qryperf
 			}
 			catch (Exception ex)
 			{
-				qryperf.Program.ExitError(10, "Failed to connect to DSN " + dsn + "; " + ex.Message);
+				ExitError(10, "Failed to connect to DSN " + dsn + "; " + ex.Message);
 			}
 
 
@@ -502,15 +502,15 @@ namespace qryperf
 			// scripts file not provided by user, use default scripts name
 			if (string.IsNullOrEmpty(scriptsFile))
 			{
-				scriptsFile = qryperf.Program.ProgramName() + ".sql";
+				scriptsFile = ProgramName() + ".sql";
 			}
 
 			// A missing scripts file is created from the embedded default and the program then
 			// exits with code 11, so the user can edit it before running.
 			if (!File.Exists(scriptsFile))
 			{
-				File.WriteAllText(scriptsFile, Encoding.UTF8.GetString(global::qryperf.Properties.Resources.qryperfSql));
-				qryperf.Program.ExitError(11, "The specified scripts file '" + scriptsFile + "' was not found. Creating a default one by that name");
+				File.WriteAllText(scriptsFile, Encoding.UTF8.GetString(Properties.Resources.qryperfSql));
+				ExitError(11, "The specified scripts file '" + scriptsFile + "' was not found. Creating a default one by that name");
 			}
 
 			// The history file sits next to the scripts file: "perf.sql" gives "perf-history.csv".
@@ -526,20 +526,20 @@ namespace qryperf
 			}
 			catch (Exception ex)
 			{
-				qryperf.Program.ExitError(12, "Failed to open scripts file " + scriptsFile + "; " + ex.Message);
+				ExitError(12, "Failed to open scripts file " + scriptsFile + "; " + ex.Message);
 			}
 			return scriptsReader;
 		}
 
 		static StreamReader GetHelpFile()
 		{
-			return new StreamReader(new MemoryStream(global::qryperf.Properties.Resources.qryperfHelp));
+			return new StreamReader(new MemoryStream(Properties.Resources.qryperfHelp));
 		}
 
 		static void AddPredefinedVars()
 		{
-			_vars["_program"] = qryperf.Program.ProgramName();
-			_vars["_ini"] = qryperf.Program.IniFilePath();
+			_vars["_program"] = ProgramName();
+			_vars["_ini"] = IniFilePath();
 		}
 
 		/// <summary>
@@ -674,7 +674,7 @@ namespace qryperf
 			{
 				helpText = GetStringVar("help." + helpTopic, "No help for '" + helpTopic + "'");
 			}
-			qryperf.Program.ExitError(0, helpText);
+			ExitError(0, helpText);
 		}
 
 		static void DoInfo(string[] args)
@@ -693,7 +693,7 @@ namespace qryperf
 			{
 				info = GetStringVar(scriptName + ".info", "No additional information provided for '" + scriptName + "'.");
 			}
-			qryperf.Program.ExitError(0, "\n" + info);
+			ExitError(0, "\n" + info);
 
 		}
 
@@ -801,7 +801,7 @@ namespace qryperf
 			}
 			catch (Exception ex)
 			{
-				qryperf.Program.ExitError(13, "Failed to execute query; " + ex.Message);
+				ExitError(13, "Failed to execute query; " + ex.Message);
 			}
 
 		}
@@ -839,7 +839,7 @@ namespace qryperf
 					}
 					catch (Exception ex)
 					{
-						qryperf.Program.ExitError(13, "Failed to execute query for " + scriptName + " - " + ex.Message);
+						ExitError(13, "Failed to execute query for " + scriptName + " - " + ex.Message);
 					}
 
 				}
@@ -891,7 +891,7 @@ namespace qryperf
 					}
 					catch (Exception ex)
 					{
-						qryperf.Program.ExitError(13, "Failed to execute query for " + scriptName + " - " + ex.Message);
+						ExitError(13, "Failed to execute query for " + scriptName + " - " + ex.Message);
 					}
 
 				}
@@ -903,7 +903,7 @@ namespace qryperf
 			var inputDsn = GetArg(args, 1, null);
 			if (string.IsNullOrEmpty(inputDsn))
 			{
-				qryperf.Program.ExitError(14, "Usage: qryperf setcreds {dsn-name}");
+				ExitError(14, "Usage: qryperf setcreds {dsn-name}");
 			}
 
 			Console.Write("Enter connection string credentials for DSN '" + inputDsn + "': ");
@@ -917,17 +917,17 @@ namespace qryperf
 			}
 			try
 			{
-				var cypher = qryperf.Program.Encrypt(reader);
+				var cypher = Encrypt(reader);
 				// Saved as uppercase hex with dashes removed, the form GetConnectionCreds parses
 				// back.
 				_iniFile[inputDsn + ".dsn"]["creds"] = BitConverter.ToString(cypher).Replace("-", "");
-				_iniFile.Save(qryperf.Program.IniFilePath(), FileMode.Create);
+				_iniFile.Save(IniFilePath(), FileMode.Create);
 
-				Console.WriteLine("\nCredentials for DSN '" + inputDsn + "' were saved in " + qryperf.Program.IniFilePath());
+				Console.WriteLine("\nCredentials for DSN '" + inputDsn + "' were saved in " + IniFilePath());
 			}
 			catch (Exception ex)
 			{
-				qryperf.Program.ExitError(15, "Failed to write encrypted credentials for DSN " + inputDsn + " in " + qryperf.Program.IniFilePath() + "; " + ex.Message);
+				ExitError(15, "Failed to write encrypted credentials for DSN " + inputDsn + " in " + IniFilePath() + "; " + ex.Message);
 			}
 		}
 
@@ -936,22 +936,22 @@ namespace qryperf
 			var inputScriptsFile = GetArg(args, 1, null);
 			if (string.IsNullOrEmpty(inputScriptsFile))
 			{
-				qryperf.Program.ExitError(16, "Usage: qryperf setscripts {scripts-file-name}");
+				ExitError(16, "Usage: qryperf setscripts {scripts-file-name}");
 			}
 
 			if (!File.Exists(inputScriptsFile))
 			{
-				qryperf.Program.ExitError(17, "Scripts file '" + inputScriptsFile + "' does not exist or is not accessible");
+				ExitError(17, "Scripts file '" + inputScriptsFile + "' does not exist or is not accessible");
 			}
 			try
 			{
 				// The full path is stored so the setting works from any working directory.
 				_iniFile["settings"]["scriptsFile"] = Path.GetFullPath(inputScriptsFile);
-				_iniFile.Save(qryperf.Program.IniFilePath(), FileMode.Create);
+				_iniFile.Save(IniFilePath(), FileMode.Create);
 			}
 			catch (Exception ex)
 			{
-				qryperf.Program.ExitError(18, "Failed to save settings to " + qryperf.Program.IniFilePath() + "; " + ex.Message);
+				ExitError(18, "Failed to save settings to " + IniFilePath() + "; " + ex.Message);
 			}
 		}
 
