@@ -227,7 +227,7 @@ namespace qryperf
 
 			// One second is 10,000,000 ticks, so a period of 60 gives 600,000,000 ticks; a period
 			// of 0 or less turns progress reports off.
-			var throughputReportTimeSpan = throughputReportPeriod * 10000000L;
+			var throughputReportTimeSpan = throughputReportPeriod * TimeSpan.TicksPerSecond;
 			var lastReportTime = DateTime.Now.Ticks;
 			var throughputReportRowsCount = 0;
 			DateTime endTime;
@@ -260,7 +260,6 @@ namespace qryperf
 					// MEMORY_BUFFER_SIZE and after the last row.
 					var sb = new StringBuilder(MEMORY_BUFFER_SIZE + 1024);
 
-					var hashStart = DateTime.Now.Ticks;
 					while (nRows < maxRows && reader.Read())
 					{
 						if (nFlds == 0) nFlds = reader.FieldCount;
@@ -277,7 +276,6 @@ namespace qryperf
 								// interval: 1,250 rows over 60 seconds reports 20.
 								var rate = throughputReportRowsCount / throughputReportPeriod;
 								var timenow = DateTime.Now.ToLocalTime();
-								var delta = (int)((curTime - hashStart) / 10000000L);
 								Console.Error.WriteLine(string.Format("Time: {0} ; rows/sec: {1}", timenow, rate));
 								lastReportTime = curTime;
 								throughputReportRowsCount = 0;
@@ -360,8 +358,7 @@ namespace qryperf
 				.ToArray();
 			try
 			{
-				var decryptedString = Decrypt(credsToEncrypt);
-				return decryptedString;
+				return Decrypt(credsToEncrypt);
 			}
 			catch (Exception ex)
 			{
@@ -612,7 +609,7 @@ namespace qryperf
 				reader = new StreamReader(historyFile);
 				// Only checks whether the history file can be opened; if it cannot, it is treated
 				// as new and gets a header row.
-				var line1 = reader.ReadLine();
+				reader.ReadLine();
 				reader.Close();
 			}
 			catch (Exception)
@@ -850,7 +847,6 @@ namespace qryperf
 			string curDsn = null;
 			string firstDSN = null;
 			var count = args.Count();
-			firstDSN = args[1];
 			var con = new OdbcConnection();
 			for (var i = 1; i < count; ++i)
 			{
@@ -859,7 +855,6 @@ namespace qryperf
 					var scriptName = args[i];
 					try
 					{
-						firstDSN = scriptName;
 						string file;
 						GetFileTopic(args[i], out file, out firstDSN);
 
