@@ -351,14 +351,14 @@ namespace qryperf
 			var hexCreds = _iniFile[dsn + ".dsn"]["creds"].ToString();
 			if (hexCreds == null)
 				return null;
-			var credsToEncrypt =
+			var encryptedCreds =
 				Enumerable.Range(0, hexCreds.Length)
 				.Where(x => x % 2 == 0)
 				.Select(x => Convert.ToByte(hexCreds.Substring(x, 2), 16))
 				.ToArray();
 			try
 			{
-				return Decrypt(credsToEncrypt);
+				return Decrypt(encryptedCreds);
 			}
 			catch (Exception ex)
 			{
@@ -845,7 +845,7 @@ namespace qryperf
 		static void DoMultiRunReuseConnection(string[] args)
 		{
 			string curDsn = null;
-			string firstDSN = null;
+			string topic = null;
 			var count = args.Count();
 			var con = new OdbcConnection();
 			for (var i = 1; i < count; ++i)
@@ -856,7 +856,7 @@ namespace qryperf
 					try
 					{
 						string file;
-						GetFileTopic(args[i], out file, out firstDSN);
+						GetFileTopic(args[i], out file, out topic);
 
 						ReadVars(GetScriptsFile(file), args);
 
@@ -864,7 +864,7 @@ namespace qryperf
 						if (con.State != ConnectionState.Open)
 						{
 							Console.WriteLine("Creating new connection...");
-							con = Connect(firstDSN, out curDsn);
+							con = Connect(topic, out curDsn);
 						}
 						else
 						{
@@ -875,7 +875,7 @@ namespace qryperf
 						// Let's start
 						double secs;
 						long nRows, nFlds;
-						secs = MeasureQuery(con, ref firstDSN, out nRows, out nFlds);
+						secs = MeasureQuery(con, ref topic, out nRows, out nFlds);
 
 						Console.Error.WriteLine("\nscript " + scriptName);
 						Console.Error.WriteLine($"rows {nRows}");
@@ -902,17 +902,17 @@ namespace qryperf
 			}
 
 			Console.Write("Enter connection string credentials for DSN '" + inputDsn + "': ");
-			var reader = "";
+			var creds = "";
 			// Continue to read the key until an enter is pressed
 			for (var key = Console.ReadKey(true); key.Key != ConsoleKey.Enter; key = Console.ReadKey(true))
 			{
-				reader += key.KeyChar;
+				creds += key.KeyChar;
 				// Print the asterisks
 				Console.Write('*');
 			}
 			try
 			{
-				var cypher = Encrypt(reader);
+				var cypher = Encrypt(creds);
 				// Saved as uppercase hex with dashes removed, the form GetConnectionCreds parses
 				// back.
 				_iniFile[inputDsn + ".dsn"]["creds"] = BitConverter.ToString(cypher).Replace("-", "");
